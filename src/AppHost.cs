@@ -7,6 +7,8 @@ namespace Torritia;
 
 sealed class AppHost : ApplicationContext
 {
+    // Where the app's own pages (welcome, settings) are served from, inside its web views only.
+    public const string Origin = "https://app.torritia.invalid";
     readonly Tray tray;
     AppWindow? main;
     SettingsForm? settings;

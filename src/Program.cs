@@ -77,7 +77,7 @@ internal static class Program
             case "--uninstall":     return Cli.Wait(() => new Core().Uninstall(Array.Exists(args, a => a == "--force")));
             case "--uninstall-app": Ui(); UseLanguage(p); return UninstallApp(p, Array.Exists(args, a => a == "--quiet"));
             case "--check-update":  return Cli.CheckUpdate(Arg(args, 1), Arg(args, 2));
-            case "--unpack":        Setup.Unpack(p); Setup.Register(p); BrowserExtension.Renew(p); return 0;
+            case "--unpack":        Setup.Unpack(p); Setup.Register(p, first: false); BrowserExtension.Renew(p); return 0;
             case "--test-keep-token":
                 // Returns 2 outside a testing build or when fewer than two values follow the
                 // switch; the third value comes from standard input, trimmed.

@@ -35,6 +35,32 @@ public sealed class Checks
             Lines.Add($"selftest: FAILED {what}");
         }
     }
+
+    /// <summary>
+    /// Records a failure, as Check does, unless the action throws a T.
+    /// </summary>
+    public void Throws<T>(Action act, string what) where T : Exception
+    {
+        try { act(); }
+        catch (T) { return; }
+        catch (Exception e) { Check(false, $"{what} (threw {e.GetType().Name})"); return; }
+        Check(false, what);
+    }
+}
+
+/// <summary>
+/// --selftest: the core checks, offline and with no release keys, so the release rules are skipped.
+/// </summary>
+internal static class SelfTest
+{
+    public static int Run()
+    {
+        var c = new Checks();
+        CoreChecks.Run(c);
+        foreach (var line in c.Lines) Cli.Out(line);
+        Cli.Out(c.Failed == 0 ? "selftest: all passed" : $"selftest: {c.Failed} failed");
+        return c.Failed == 0 ? 0 : 1;
+    }
 }
 
 public static class CoreChecks
