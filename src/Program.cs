@@ -23,7 +23,7 @@ internal static class Program
     public static string AppMutex => "Local\\ai.obberia.torritia-windows.app" + Suffix;
 
     /// TORRITIA_HOME keeps a test copy apart from the one installed.
-    private static string Suffix =>
+    internal static string Suffix =>
         Testing.Get("TORRITIA_HOME") is {} home
             ? "." + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(home)))[..8]
             : "";
