@@ -36,9 +36,9 @@ var cfg = app.Configuration;
 string? Setting(string key, string alias) =>
     cfg[key] is { Length: > 0 } v ? v : cfg[alias] is { Length: > 0 } w ? w : null;
 
-var account = Setting("Account", "account") ?? "Tester";
+var account = cfg["Account"] is { Length: > 0 } who ? who : "Tester";
 var claimOnly = cfg.GetValue("ClaimOnly", false);
-var appFile = Setting("App", "app") is { } a ? Path.GetFullPath(a) : null;
+var appFile = cfg["App"] is { Length: > 0 } a ? Path.GetFullPath(a) : null;
 var appVersion = Setting("AppVersion", "app-version");
 var appSource = Setting("AppSource", "app-source");
 if (appFile != null)
@@ -292,7 +292,7 @@ string PairPage(Pairing p)
             <button type="submit">Approve</button>
             </form>
             """;
-    var back = $"{"torritia"}://paired?pair={Uri.EscapeDataString(p.Id)}&grant={Uri.EscapeDataString(p.Grant)}";
+    var back = $"torritia://paired?pair={Uri.EscapeDataString(p.Id)}&grant={Uri.EscapeDataString(p.Grant)}";
     return $"""
         <h1>Signed in</h1>
         <p><b>{H(p.Name)}</b> (code {H(p.Code)}) is signed in to <b>{H(account)}</b>. You can use the app now.</p>
@@ -332,6 +332,7 @@ static class Web
     {
         PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
     };
 
     public static IResult Ok(object value) => Results.Json(value, Json);
