@@ -10,7 +10,7 @@ trap cleanup EXIT
 start_server() {
   local port=$1
   dotnet build -v q -nologo "$ROOT/stubs/server" -o "$OUT/server" >/dev/null
-  dotnet "$OUT/server/server.dll" --urls "http://127.0.0.1:$port" >"$OUT/server.log" 2>&1 &
+  dotnet "$OUT/server/torritia-stub-server.dll" --urls "http://127.0.0.1:$port" "${@:2}" >"$OUT/server.log" 2>&1 &
   PIDS+=($!)
   for _ in $(seq 60); do curl -s -o /dev/null "http://127.0.0.1:$port/api/app/windows" && return 0; sleep 0.5; done
   echo "the stand-in server didn't start: see $OUT/server.log" >&2; return 1

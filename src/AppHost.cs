@@ -135,7 +135,7 @@ sealed class AppHost : ApplicationContext
     public void CaptureChanged() => InstallIfIdle();
 
     // The welcome page's data: what to show now.
-    object WelcomeState()
+    internal object WelcomeState()
     {
         var problem = Core.CantRunSessions();
         var already = Core.State?.Name != null;

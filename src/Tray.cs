@@ -55,9 +55,9 @@ sealed class Tray : IDisposable
   public void Balloon(string title, string text)
     => icon.ShowBalloonTip(5000, title, text, ToolTipIcon.None);
 
-  record Item(string Text, Action? Act = null, bool Enabled = true, bool Checked = false, uint Dot = 0);
+  internal record Item(string Text, Action? Act = null, bool Enabled = true, bool Checked = false, uint Dot = 0);
 
-  List<Item?> Items()
+  internal List<Item?> Items()
   {
     var h = host;
     var can = !h.Setting;
