@@ -24,6 +24,13 @@ start_display() {
   sleep 1
 }
 
+# A Wine prefix of its own ($WINEPREFIX) that says it's Windows 10, as the app needs.
+prepare_wine() {
+  mkdir -p "$WINEPREFIX"
+  wineboot -i >/dev/null 2>&1 || true
+  wine reg add 'HKCU\Software\Wine' /v Version /t REG_SZ /d win10 /f >/dev/null 2>&1
+}
+
 publish_app() {   # $1: Debug or Release
   dotnet publish "$ROOT/src/Torritia.csproj" -c "$1" -r win-x64 --self-contained -nologo -v q \
     -p:PublishSingleFile=true -p:IncludeAllContentForSelfExtract=true -o "$OUT/app-$1" >/dev/null

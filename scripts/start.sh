@@ -11,8 +11,7 @@ export WINEPREFIX=${WINEPREFIX:-$OUT/wine-user}
 publish_app Release
 start_server 8787
 start_display "${TORRITIA_DISPLAY:-5}"
-
-wineboot -i >/dev/null 2>&1 || true
+prepare_wine
 local_app=$(winepath -u "$(wine cmd /c 'echo %LOCALAPPDATA%' 2>/dev/null | tr -d '\r')")
 mkdir -p "$local_app/Torritia"
 settings=$local_app/Torritia/settings.json

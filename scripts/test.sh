@@ -17,17 +17,22 @@ publish_app Debug
 dotnet publish "$ROOT/tests/Torritia.Tests" -c Debug -r win-x64 --self-contained -nologo -v q -o "$OUT/tests" >/dev/null
 start_server 8787 --App "$OUT/app-Debug/Torritia.exe" --AppVersion 2.519.0 --AppSource 0123456789abcdef
 start_display 87
+prepare_wine
 
 echo "== the program under Wine"
-version=$(timeout 300 wine "$OUT/app-Debug/Torritia.exe" --version | tr -d '\r')
+# Wine's output goes to files: a worker's runner left behind would hold a pipe open.
+timeout 300 wine "$OUT/app-Debug/Torritia.exe" --version > "$OUT/version.txt"
+version=$(tr -d '\r' < "$OUT/version.txt")
 echo "$version"
 [ "$version" = "Torritia for Windows 2.518.0 (787c2db1a036b1d6, 548b5370c8)" ]
-timeout 300 wine "$OUT/app-Debug/Torritia.exe" --selftest | tr -d '\r' | tail -n 20
+timeout 300 wine "$OUT/app-Debug/Torritia.exe" --selftest > "$OUT/selftest.txt" || { cat "$OUT/selftest.txt"; exit 1; }
+tail -n 1 "$OUT/selftest.txt"
 
 echo "== the program's tests under Wine"
 set +e
-timeout 1800 wine "$OUT/tests/Torritia.Tests.exe" 2>&1 | tr -d '\r' | tee "$OUT/tests.log"
-code=${PIPESTATUS[0]}
+timeout 1800 wine "$OUT/tests/Torritia.Tests.exe" > "$OUT/tests.log" 2>&1
+code=$?
+tr -d '\r' < "$OUT/tests.log"
 set -e
 total=$(grep -oE 'Total: [0-9]+' "$OUT/tests.log" | grep -oE '[0-9]+' | tail -1)
 failed=$(grep -oE 'Failed: [0-9]+' "$OUT/tests.log" | grep -oE '[0-9]+' | tail -1)

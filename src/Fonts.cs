@@ -11,14 +11,16 @@ internal static class Fonts
     static string? family;
 
     /// The UI font at size points, bold or regular. The caller owns it.
-    public static Font Ui(float size, bool bold) =>
-        new(family ??= Family(), size, bold ? FontStyle.Bold : FontStyle.Regular);
+    public static Font Ui(float size, bool bold) => new(Family, size, bold ? FontStyle.Bold : FontStyle.Regular);
 
-    static string Family()
+    /// The UI font's family name (GDI+'s generic families aren't there under Wine).
+    public static string Family => family ??= Find();
+
+    static string Find()
     {
         using var installed = new InstalledFontCollection();
         var names = installed.Families.Select(f => f.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
         return new[] { "Segoe UI Variable Text", "Segoe UI Variable", "Segoe UI" }.FirstOrDefault(names.Contains)
-            ?? SystemFonts.MessageBoxFont?.FontFamily.Name ?? FontFamily.GenericSansSerif.Name;
+            ?? SystemFonts.MessageBoxFont?.FontFamily.Name ?? Control.DefaultFont.FontFamily.Name;
     }
 }

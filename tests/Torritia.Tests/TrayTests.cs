@@ -62,7 +62,7 @@ public class TrayTests
         try
         {
             Until(() => { if (!Mutex.TryOpenExisting(Program.AppMutex, out var m)) return false; m.Dispose(); return true; }, 60);
-            Assert.Empty(Shown(first.Id));
+            Assert.Empty(Windows(first.Id));
 
             // A plain second start says "show": the first copy opens its window, the second leaves.
             using (var second = Process.Start(exe))
@@ -70,7 +70,7 @@ public class TrayTests
                 Assert.True(second.WaitForExit(30000));
                 Assert.Equal(0, second.ExitCode);
             }
-            Until(() => Shown(first.Id).Count > 0, 30);
+            Until(() => Windows(first.Id).Count > 0, 30);
 
             Assert.True(Program.Forward("quit"));
             Assert.True(first.WaitForExit(30000));
@@ -94,27 +94,28 @@ public class TrayTests
     }
 
     /// Shows a dialog and, from another thread, presses its button with that text (null: Enter).
+    /// A dialog whose button isn't found is closed, and the test fails.
     static bool Answer(string? button, Func<bool> ask)
     {
+        var pressed = false;
         var presser = new Thread(() =>
         {
-            for (var i = 0; i < 200; i++, Thread.Sleep(100))
+            nint dialog = 0;
+            for (var i = 0; i < 100 && !pressed; i++, Thread.Sleep(100))
             {
-                var dialog = FindWindow("#32770", "Torritia");
-                if (dialog == 0 || !IsWindowVisible(dialog)) continue;
-                if (button is null)
-                {
-                    PostMessage(dialog, 0x100 /* WM_KEYDOWN */, 0x0D /* VK_RETURN */, 0);
-                    return;
-                }
+                dialog = Windows(Environment.ProcessId).FirstOrDefault(w => Text(w) == "Torritia");
+                if (dialog == 0) continue;
                 nint found = 0;
                 EnumChildWindows(dialog, (w, _) => { if (Text(w) == button) found = w; return found == 0; }, 0);
-                if (found != 0) { PostMessage(found, 0xF5 /* BM_CLICK */, 0, 0); return; }
+                if (button is null) pressed = PostMessage(dialog, 0x100 /* WM_KEYDOWN */, 0x0D /* VK_RETURN */, 0);
+                else if (found != 0) pressed = PostMessage(found, 0xF5 /* BM_CLICK */, 0, 0);
             }
+            if (!pressed) PostMessage(dialog, 0x10 /* WM_CLOSE */, 0, 0);
         });
         presser.Start();
         var said = ask();
         presser.Join();
+        Assert.True(pressed, "no such button: " + button);
         return said;
     }
 
@@ -146,23 +147,22 @@ public class TrayTests
         }
     }
 
-    /// The process's visible top-level windows, by title.
-    static List<string> Shown(int pid)
+    /// The process's visible top-level windows.
+    static List<nint> Windows(int pid)
     {
-        var titles = new List<string>();
+        var found = new List<nint>();
         EnumWindows((w, _) =>
         {
             GetWindowThreadProcessId(w, out var owner);
-            if (owner == pid && IsWindowVisible(w)) titles.Add(Text(w));
+            if (owner == pid && IsWindowVisible(w)) found.Add(w);
             return true;
         }, 0);
-        return titles;
+        return found;
     }
 
     static string Text(nint w) { var b = new StringBuilder(256); GetWindowText(w, b, b.Capacity); return b.ToString(); }
 
     delegate bool EnumProc(nint w, nint l);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern nint FindWindow(string cls, string title);
     [DllImport("user32.dll")] static extern bool EnumWindows(EnumProc f, nint l);
     [DllImport("user32.dll")] static extern bool EnumChildWindows(nint parent, EnumProc f, nint l);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int GetWindowText(nint w, StringBuilder b, int max);
