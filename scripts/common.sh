@@ -24,11 +24,11 @@ start_display() {
   sleep 1
 }
 
-# A Wine prefix of its own ($WINEPREFIX) that says it's Windows 10, as the app needs.
+# A Wine prefix of its own ($WINEPREFIX). It says it's Windows 7, as Wine 8's does: WinForms,
+# told Windows 10, calls user32 functions that Wine 8 doesn't have.
 prepare_wine() {
   mkdir -p "$WINEPREFIX"
   wineboot -i >/dev/null 2>&1 || true
-  wine reg add 'HKCU\Software\Wine' /v Version /t REG_SZ /d win10 /f >/dev/null 2>&1
 }
 
 publish_app() {   # $1: Debug or Release

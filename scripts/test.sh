@@ -15,7 +15,8 @@ release=$(grep -oE 'Passed: +[0-9]+' "$OUT/release-tests.log" | grep -oE '[0-9]+
 echo "== building"
 publish_app Debug
 dotnet publish "$ROOT/tests/Torritia.Tests" -c Debug -r win-x64 --self-contained -nologo -v q -o "$OUT/tests" >/dev/null
-start_server 8787 --App "$OUT/app-Debug/Torritia.exe" --AppVersion 2.519.0 --AppSource 0123456789abcdef
+start_server 8787 --App "$OUT/app-Debug/Torritia.exe" --AppVersion 2.519.0 --AppSource 0123456789abcdef \
+  --AppMinWindows 6.1.7601
 start_display 87
 prepare_wine
 

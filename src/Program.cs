@@ -137,7 +137,7 @@ internal static class Program
     /// The Windows display language.
     public static string WindowsLanguage => System.Globalization.CultureInfo.CurrentUICulture.Name;
 
-    private static void UseLanguage(Paths p) => Lang.Use(Lang.Resolve(Settings.Load(p).Language, WindowsLanguage));
+    internal static void UseLanguage(Paths p) => Lang.Use(Lang.Resolve(Settings.Load(p).Language, WindowsLanguage));
 
     private static void Ui()
     {

@@ -82,7 +82,7 @@ sealed class SetupForm : Form
     /// Put this executable (and the payload, and the registrations) in place - asking an already-running copy to quit
     /// and waiting it out, and stopping a running runner while its files are replaced, starting it again afterwards.
     /// </summary>
-    static void Install(Paths p, string me, bool first)
+    internal static void Install(Paths p, string me, bool first)
     {
         if (Mutex.TryOpenExisting(Program.AppMutex, out var busy))
         {

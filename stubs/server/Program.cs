@@ -13,6 +13,7 @@
 //               Unset: {"available": false}.
 //   AppVersion  that file's version; needed with App (also spelt --app-version).
 //   AppSource   its source id, 16 lowercase hex; needed with App (also spelt --app-source).
+//   AppMinWindows  the Windows version it needs (default 10.0.17763).
 //   Account     the account's name, the servers' owner_name (default "Tester").
 //   ClaimOnly   true: Approve on /pair only hands out the grant, and the poll says
 //               "approved" once the app has claimed it (the torritia://paired way back).
@@ -41,6 +42,7 @@ var claimOnly = cfg.GetValue("ClaimOnly", false);
 var appFile = cfg["App"] is { Length: > 0 } a ? Path.GetFullPath(a) : null;
 var appVersion = Setting("AppVersion", "app-version");
 var appSource = Setting("AppSource", "app-source");
+var minWindows = cfg["AppMinWindows"] is { Length: > 0 } mw ? mw : "10.0.17763";
 if (appFile != null)
 {
     string? wrong = !File.Exists(appFile) ? "--App: there is no file " + appFile
@@ -244,7 +246,7 @@ app.MapGet("/api/app/windows", () =>
 {
     if (appFile == null) return Web.Ok(new { available = false });
     var (size, sha256) = Measure();
-    const string name = "Torritia-Setup.exe", arch = "x64", minWindows = "10.0.17763";
+    const string name = "Torritia-Setup.exe", arch = "x64";
     // The text src/Release.cs's Manifest builds, signed P-256 / SHA-256 / IEEE P1363.
     var manifest = $"torritia-windows-release 1\nname {name}\nversion {appVersion}\nsource {appSource}\n"
         + $"arch {arch}\nmin_windows {minWindows}\nsize {size.ToString(CultureInfo.InvariantCulture)}\nsha256 {sha256}\n";
