@@ -13,7 +13,13 @@ internal static class Cli
     [DllImport("kernel32.dll")]
     static extern bool AttachConsole(int processId);
 
-    static readonly Lazy<bool> Attached = new(() => AttachConsole(-1));   // ATTACH_PARENT_PROCESS
+    // ATTACH_PARENT_PROCESS; UTF-8, so that the catalogs' words and "…" come through whole.
+    static readonly Lazy<bool> Attached = new(() =>
+    {
+        var attached = AttachConsole(-1);
+        try { Console.OutputEncoding = System.Text.Encoding.UTF8; } catch (IOException) { }
+        return attached;
+    });
 
     public static void Out(string s) { _ = Attached.Value; Console.Out.WriteLine(s); Console.Out.Flush(); }
     public static void Err(string s) { _ = Attached.Value; Console.Error.WriteLine(s); Console.Error.Flush(); }

@@ -57,7 +57,7 @@ public class TrayTests
     public void ASecondStartHandsItsWordToTheFirst()
     {
         using var home = new Home();
-        var exe = Path.Combine(AppContext.BaseDirectory, "Torritia.exe");
+        var exe = App.Exe;
         using var first = Process.Start(exe, "--background");
         try
         {

@@ -3,25 +3,12 @@
  * another install's files, against the stand-in server.
  */
 using System.Diagnostics;
-using System.Text;
-using System.Threading.Channels;
 
 namespace Torritia.Tests;
 
 public class WorkerTests
 {
-    static readonly string Exe = Path.Combine(AppContext.BaseDirectory, "Torritia.exe");
-
-    /// Signs in to the stand-in server, approving on its /pair page as a browser would.
-    static async Task<Account> SignIn(Core core)
-    {
-        using var http = new HttpClient();
-        var signed = await new DeviceSignIn(Home.Server, "windows-test").Run(
-            async u => (await http.PostAsync(Home.Server + "/pair/approve",
-                new StringContent(u.Query.TrimStart('?'), Encoding.UTF8, "application/x-www-form-urlencoded"))).EnsureSuccessStatusCode(),
-            Channel.CreateUnbounded<string>().Reader, _ => { }, CancellationToken.None);
-        return core.KeepSignIn(signed, Home.Server);
-    }
+    static readonly string Exe = App.Exe;
 
     static bool Until(Func<bool> ok)
     {
@@ -35,7 +22,7 @@ public class WorkerTests
         using var home = new Home();
         var p = home.Paths;
         var core = new Core(p, Exe);
-        var got = await core.PairWithDevice(await SignIn(core));
+        var got = await core.PairWithDevice(await Stub.SignIn(core));
 
         Assert.True(File.Exists(p.WorkerScript));
         Assert.Equal(got.Name, File.ReadAllText(p.NameFile));
@@ -59,7 +46,7 @@ public class WorkerTests
         Directory.CreateDirectory(Path.GetDirectoryName(p.WorkerDest)!);
         File.WriteAllText(p.WorkerDest, "in the way");
         var core = new Core(p, Exe);
-        var acc = await SignIn(core);
+        var acc = await Stub.SignIn(core);
         string? name = null, token = null;
         await Assert.ThrowsAnyAsync<IOException>(() => core.PairWithDevice(acc, say =>
         {
