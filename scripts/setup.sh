@@ -4,7 +4,6 @@ set -euo pipefail
 need=()
 command -v wine >/dev/null || need+=(wine)
 command -v Xvfb >/dev/null || need+=(xvfb)
-command -v xdotool >/dev/null || need+=(xdotool)
 if [ ${#need[@]} -gt 0 ]; then
   [ "$(id -u)" = 0 ] && sudo= || sudo=sudo
   $sudo apt-get update -q

@@ -27,7 +27,10 @@ public class CliTests
         // The tokens are in Credential Manager only.
         foreach (var f in Directory.EnumerateFiles(home.Paths.Data, "*.json"))
             Assert.DoesNotMatch(@"vc[dw]1\.", File.ReadAllText(f));
+        // ...and a running runner.
+        Assert.True(Home.Until(WorkerService.RunnerRunning));
         await new Core(home.Paths).Uninstall(force: true);
+        Assert.False(WorkerService.RunnerRunning());
     }
 
     [Fact]

@@ -22,6 +22,13 @@ public sealed class Home : IDisposable
 
     internal Paths Paths => new();
 
+    /// Whether it comes true within 10 s.
+    public static bool Until(Func<bool> ok)
+    {
+        for (var i = 0; i < 100 && !ok(); i++) Thread.Sleep(100);
+        return ok();
+    }
+
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("TORRITIA_HOME", null);

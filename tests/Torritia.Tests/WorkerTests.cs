@@ -10,12 +10,6 @@ public class WorkerTests
 {
     static readonly string Exe = App.Exe;
 
-    static bool Until(Func<bool> ok)
-    {
-        for (var i = 0; i < 100 && !ok(); i++) Thread.Sleep(100);
-        return ok();
-    }
-
     [Fact]
     public async Task PairingInstallsTheWorkerAndDisconnectTakesItAway()
     {
@@ -28,7 +22,7 @@ public class WorkerTests
         Assert.Equal(got.Name, File.ReadAllText(p.NameFile));
         Assert.Equal(got.Name, State.Load(p)?.Name);
         Assert.Equal(got.Token, Credentials.Load("worker", Home.Server));
-        Assert.True(Until(WorkerService.RunnerRunning));
+        Assert.True(Home.Until(WorkerService.RunnerRunning));
 
         await core.Disconnect();
         Assert.False(WorkerService.RunnerRunning());
@@ -70,7 +64,7 @@ public class WorkerTests
         WorkerService.StartRunner(p, Exe);
         try
         {
-            Assert.True(Until(WorkerService.RunnerRunning));
+            Assert.True(Home.Until(WorkerService.RunnerRunning));
             using (var second = Process.Start(Exe, "--run-worker"))
             {
                 Assert.True(second.WaitForExit(10_000), "a second runner didn't exit at once");
