@@ -29,8 +29,16 @@ public class CliTests
             Assert.DoesNotMatch(@"vc[dw]1\.", File.ReadAllText(f));
         // ...and a running runner.
         Assert.True(Home.Until(WorkerService.RunnerRunning));
-        await new Core(home.Paths).Uninstall(force: true);
+
+        // --uninstall un-pairs, signs out and removes the worker.
+        Assert.Equal(0, (await App.Run("--uninstall")).Code);
         Assert.False(WorkerService.RunnerRunning());
+        Assert.Null(State.Load(home.Paths));
+        Assert.Null(Account.Load(home.Paths));
+        Assert.Null(Credentials.Load("worker", Home.Server));
+        Assert.Null(Credentials.Load("device", Home.Server));
+        Assert.False(Directory.Exists(home.Paths.WorkerDest));
+        Assert.Null(await new ServerApi(Home.Server).Status(st.Name, "any"));
     }
 
     [Fact]
