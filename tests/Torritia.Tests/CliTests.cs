@@ -42,6 +42,21 @@ public class CliTests
     }
 
     [Fact]
+    public async Task ASignInThatComesBackEndedEndsTheWait()
+    {
+        using var home = new Home();
+        var back = System.Threading.Channels.Channel.CreateUnbounded<string>();
+        var e = await Assert.ThrowsAsync<SignInError>(() => new DeviceSignIn(Home.Server, "windows-test").Run(u =>
+        {
+            var pair = System.Web.HttpUtility.ParseQueryString(u.Query)["pair"];
+            back.Writer.TryWrite("torritia://paired?pair=p_other&grant=g");   // another sign-in's: passes by, unclaimed
+            back.Writer.TryWrite($"torritia://paired?pair={pair}&error=ended");
+            return Task.CompletedTask;
+        }, back.Reader, _ => { }, CancellationToken.None));
+        Assert.Equal("That sign-in took too long. Sign in again.", e.Message);
+    }
+
+    [Fact]
     public async Task ABadAddressFailsWithTheAppsOwnWords()
     {
         using var home = new Home();
