@@ -10,8 +10,14 @@ namespace Torritia;
 /// The app's own pages, answered from the program itself.
 internal static class AppPages
 {
-    // Where a page takes its words: replaced by a script setting WORDS, the catalog in use.
+    // Where a page takes its words: replaced by a script setting WORDS, the catalog in use, and
+    // what every page calls: t("English", slots...) in the language in use, $(id), send(message).
     const string Marker = "<!--WORDS-->";
+    const string Helpers = """
+        function t(s, ...a) { return (WORDS[s] ?? s).replace(/\{(\d+)\}/g, (m, i) => i < a.length ? String(a[i]) : m); }
+        const $ = id => document.getElementById(id);
+        const send = m => window.chrome?.webview?.postMessage(m);
+        """;
     const string Headers = "Content-Type: text/html; charset=utf-8\nCache-Control: no-store\n"
         + "Content-Security-Policy: default-src 'none'; script-src 'unsafe-inline'; style-src 'unsafe-inline'; img-src data:";
 
@@ -32,6 +38,6 @@ internal static class AppPages
         if (s == null) return null;
         var words = "{" + string.Join(",", Lang.Words.Select(w => Strings.JsString(w.Key) + ":" + Strings.JsString(w.Value))) + "}";
         return new StreamReader(s, Encoding.UTF8).ReadToEnd().Replace(Marker,
-            $"<script>const WORDS = {words}; document.documentElement.lang = {Strings.JsString(Lang.Code)};</script>");
+            $"<script>const WORDS = {words}; document.documentElement.lang = {Strings.JsString(Lang.Code)};\n{Helpers}</script>");
     }
 }
