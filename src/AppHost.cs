@@ -325,7 +325,7 @@ sealed class AppHost : ApplicationContext
             {
                 Busy = null; RefreshSoon(); return;
             }
-            try { await body(true); } catch (Exception e2) { Dialogs.Note(Front!, Lang.T("That didn't work"), Strings.Short(e2, 300), alert: true); }
+            try { await body(true); } catch (Exception e2) { Dialogs.Note(Front!, Lang.T("That didn't work"), Strings.Short(e2, 300), alert: true); Busy = null; RefreshSoon(); return; }
         }
         Busy = null;
         if (uninstalling)

@@ -48,11 +48,11 @@ internal sealed class DeviceSignIn
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var poll = WaitForToken(s, cts.Token);
         var back = Returns(s, returned, progress, cts.Token);
-        progress(WaitingLine);
-        await open(Url);
 
         try
         {
+            progress(WaitingLine);
+            await open(Url);
             // Whichever finishes first: a failed return surfaces its error,
             // otherwise the poll delivers the sign-in.
             if (await Task.WhenAny(poll, back) == back) await back;

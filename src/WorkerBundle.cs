@@ -104,6 +104,7 @@ public static class WorkerBundle
         using var tar = new TarReader(gz);
         for (TarEntry e; (e = tar.GetNextEntry()) != null;)
         {
+            if (e.EntryType is TarEntryType.GlobalExtendedAttributes or TarEntryType.ExtendedAttributes) continue; // PAX headers
             var n = Checked(e.Name);
             if (n != null) names.Add(n);
         }

@@ -276,6 +276,16 @@ public static class CoreChecks
             c.Throws<BundleError>(() => WorkerBundle.Install(TgzLink(), dest), "a link is refused");
             c.Check(File.ReadAllText(Path.Combine(dest, "scripts", "worker.py")) == "print(2)\n",
                 "a refused bundle changes nothing");
+            // A bundle may open with a PAX global header, as git archive writes: the list passes
+            // it by, as Unpack does.
+            var headed = new MemoryStream();
+            using (var gz = new GZipStream(headed, CompressionLevel.Fastest, true))
+            using (var tar = new TarWriter(gz, TarEntryFormat.Pax, true))
+            {
+                tar.WriteEntry(new PaxGlobalExtendedAttributesTarEntry(new Dictionary<string, string> { ["comment"] = "x" }));
+                tar.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, "scripts/worker.py"));
+            }
+            c.Check(WorkerBundle.List(headed.ToArray()) is ["scripts/worker.py"], "a bundle's list");
         }
         catch (Exception e) { c.Check(false, $"the bundle: {e}"); }
         finally { try { Directory.Delete(tmp, true); } catch (IOException) { } }
