@@ -422,12 +422,11 @@ sealed class AppHost : ApplicationContext
     // What both panels show: labels, states and the buttons.
     public object PanelState()
     {
-        const string commit = "787c2db1a036b1d6";
         var up = Updater.Phase;
         var where = ServerAddress.Host(Updater.Server);
         // Nothing newer than this build is known.
         var latest = Updater.Latest?.Version;
-        var beenApplied = latest == null || Versions.Compare(latest, "2.518.0") <= 0;
+        var beenApplied = latest == null || Versions.Compare(latest, Build.Version) <= 0;
         var (status, detail, badge, button) = up.Kind switch
         {
             UpdateKind.Checking => (Lang.T("Checking for updates…"), Lang.T("Asking {0}.", where), (string?)null, (string?)null),
@@ -437,8 +436,8 @@ sealed class AppHost : ApplicationContext
                 (string?)"ok", (string?)"restart"),
             UpdateKind.Manual => (Lang.T("Torritia {0} is out", up.Version!), Lang.T("{0}, so it can't update itself: download it.", Strings.Capital(Updater.CantUpdateHere() ?? Lang.T("this copy can't update itself"))), (string?)"busy", (string?)"download"),
             UpdateKind.Failed => (Lang.T("Couldn't update"), up.Why ?? "", (string?)"alert", (string?)"retry"),
-            UpdateKind.Current => (Lang.T("Up to date"), beenApplied ? Lang.T("Torritia {0} is the newest.", "2.518.0") : Lang.T("Torritia {0}.", "2.518.0"), (string?)null, (string?)"check"),
-            _ => (Lang.T("Torritia {0}", "2.518.0"), Lang.T("It looks for updates every 4 hours."), (string?)null, (string?)"check"),
+            UpdateKind.Current => (Lang.T("Up to date"), beenApplied ? Lang.T("Torritia {0} is the newest.", Build.Version) : Lang.T("Torritia {0}.", Build.Version), (string?)null, (string?)"check"),
+            _ => (Lang.T("Torritia {0}", Build.Version), Lang.T("It looks for updates every 4 hours."), (string?)null, (string?)"check"),
         };
         var runs = Phase is Phase.Connected || Phase is Phase.Offline or Phase.Connecting;
         var acc = Core.Account;
@@ -451,8 +450,8 @@ sealed class AppHost : ApplicationContext
         return new
         {
             page = "settings",
-            current = "2.518.0",
-            version = commit.Substring(0, Math.Min(8, commit.Length)),
+            current = Build.Version,
+            version = Build.Source[..8],
             update = new { status, detail, badge, button, busy = up.Kind is UpdateKind.Checking or UpdateKind.Downloading },
             openAtLogin = Setup.OpenAtLogin(),
             run = new

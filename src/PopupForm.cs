@@ -48,7 +48,7 @@ internal sealed class PopupForm : Form
     {
         await Web.EnsureCoreWebView2Async(env);
         var c = Web.CoreWebView2;
-        c.Settings.UserAgent += " TorritiaWindows/2.518.0";
+        c.Settings.UserAgent += " TorritiaWindows/" + Build.Version;
         c.Settings.IsStatusBarEnabled = false;
         c.Settings.IsPasswordAutosaveEnabled = false;
         // A blank window's first real navigation decides it: off the server, it goes to the

@@ -67,7 +67,7 @@ internal static class Program
         // --uninstall-app sets up Windows Forms and the language first, because it shows dialogs.
         switch (args.Length > 0 ? args[0] : "")
         {
-            case "--version":       Cli.Out("Torritia for Windows 2.518.0 (787c2db1a036b1d6, 548b5370c8)"); return 0;
+            case "--version":       Cli.Out($"Torritia for Windows {Build.Version} ({Build.Source}, {Build.DeployContent})"); return 0;
             case "--selftest":      return SelfTest.Run();
             case "--run-worker":    return Runner.Run(p);
             case "--status":        return Cli.Status();
