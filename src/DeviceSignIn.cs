@@ -71,10 +71,10 @@ internal sealed class DeviceSignIn
             var grant = await returned.ReadAsync(ct);
             var got = SignInReturn.Parse(grant);
             // Anything not for this pairing passes by.
-            if (got is not { } hit || hit.Item1 != s.Pair) continue;
-            if (hit.Item2 == null) throw SignInError.Ended;
+            if (got is not { } hit || hit.pair != s.Pair) continue;
+            if (hit.grant == null) throw SignInError.Ended;
             progress(Lang.T("Signing in…"));
-            await api.DeviceClaim(s.Pair, s.Secret, hit.Item2, ct);
+            await api.DeviceClaim(s.Pair, s.Secret, hit.grant, ct);
         }
     }
 

@@ -43,9 +43,9 @@ public static class SecretsWindows
             return false;
 
         var query = Query(u);
-        var steps = query.Where(i => i.Item1 == "ceremony").ToList();
-        return steps.Count == 1 && StepId(steps[0].Item2)
-            && query.All(i => i.Item1 == "ceremony" || (i.Item1 == "app" && i.Item2 == "1"));
+        var steps = query.Where(i => i.Name == "ceremony").ToList();
+        return steps.Count == 1 && StepId(steps[0].Value)
+            && query.All(i => i.Name == "ceremony" || (i.Name == "app" && i.Value == "1"));
     }
 
     // A step token: 22 to 64 characters from "A–Za–z0–9_-", so a % etc. fails.
@@ -61,13 +61,13 @@ public static class SecretsWindows
 
     private static string Rebuild(Uri u, bool flag)
     {
-        var items = Query(u).Where(i => i.Item1 != "app").Select(i => Uri.EscapeDataString(i.Item1) + "=" + Uri.EscapeDataString(i.Item2));
+        var items = Query(u).Where(i => i.Name != "app").Select(i => Uri.EscapeDataString(i.Name) + "=" + Uri.EscapeDataString(i.Value));
         if (flag) items = items.Append("app=1");
         var builder = new UriBuilder(u) { Query = string.Join("&", items), Fragment = "" };
         return builder.Uri.AbsoluteUri;
     }
 
-    private static List<(string, string)> Query(Uri u)
+    private static List<(string Name, string Value)> Query(Uri u)
     {
         return u.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries)
             .Select(p => p.Split('=', 2))

@@ -105,7 +105,7 @@ public static class CoreChecks
         // The way an app sign-in comes back on torritia://
         var ok = SignInReturn.Parse("torritia://paired?pair=p_1&grant=g%2Bx");
         // Query values are URL-decoded, so %2B comes back as the plus inside the grant.
-        c.Check(ok?.Item1 == "p_1" && ok?.Item2 == "g+x", "the sign-in's way back");
+        c.Check(ok?.pair == "p_1" && ok?.grant == "g+x", "the sign-in's way back");
         var ended = SignInReturn.Parse("torritia://paired?pair=p_1&error=ended");
         // An error value with no grant still returns the pair with a null grant, which the
         // positional pattern matches.
