@@ -116,7 +116,7 @@ public static class Lang
 
     /// <summary>Primary subtag, lower-cased, plus a four-letter script subtag, title-cased;
     /// Chinese without one is settled as Simplified or Traditional from its region.</summary>
-    static (string Primary, string Region)? Parts(string? tag)
+    static (string Primary, string Script)? Parts(string? tag)
     {
         var subtags = (tag ?? "").Trim().Replace('_', '-')
             .Split('-', StringSplitOptions.RemoveEmptyEntries);
@@ -124,11 +124,11 @@ public static class Lang
             || subtags[0].Length is < 2 or > 3)
             return null;
         var primary = subtags[0].ToLowerInvariant();
-        var region = subtags.Skip(1).FirstOrDefault(x => x.Length == 4 && x.All(char.IsAsciiLetter)) ?? "";
-        if (region.Length == 0 && primary == "zh")
-            region = subtags.Skip(1).Select(x => x.ToUpperInvariant())
+        var script = subtags.Skip(1).FirstOrDefault(x => x.Length == 4 && x.All(char.IsAsciiLetter)) ?? "";
+        if (script.Length == 0 && primary == "zh")
+            script = subtags.Skip(1).Select(x => x.ToUpperInvariant())
                 .Any(x => x is "TW" or "HK" or "MO" or "CHT") ? "Hant" : "Hans";
-        return (primary, region == "" ? "" : char.ToUpperInvariant(region[0]) + region[1..].ToLowerInvariant());
+        return (primary, script == "" ? "" : char.ToUpperInvariant(script[0]) + script[1..].ToLowerInvariant());
     }
 
     /// <summary>The catalog's tag in the form a browser sends as navigator.language, or

@@ -49,9 +49,9 @@ static class Setup
     {
         Directory.CreateDirectory(p.InstallDir);
         var fresh = p.InstalledExe + ".new";
-        using (var from_ = new FileStream(from, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete))
+        using (var source = new FileStream(from, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete))
         using (var to = new FileStream(fresh, FileMode.Create, FileAccess.Write))
-            from_.CopyTo(to);
+            source.CopyTo(to);
         SwapIn(fresh, p.InstalledExe);
     }
 

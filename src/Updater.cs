@@ -82,14 +82,14 @@ sealed class Updater(Core core)
       var api = new ServerApi(Server);
       var info = await api.AppInfoAsync();
       Latest = info;
-      var https = Testing.Get("TORRITIA_SOURCE") ?? Build.Source;
-      var why = Release.WhyNot(info, Build.Version, https, "x64", Machine.WindowsVersion(),
+      var source = Testing.Get("TORRITIA_SOURCE") ?? Build.Source;
+      var why = Release.WhyNot(info, Build.Version, source, "x64", Machine.WindowsVersion(),
         Build.ReleaseKeys);
       if (why is not null)
       {
         if (manual || Phase.Kind != UpdateKind.Ready) Phase = new UpdatePhase(UpdateKind.Current);
         // A release from another source is worth a log line, with the reason it isn't taken.
-        if (info.Available && info.Source != https)
+        if (info.Available && info.Source != source)
           Log.Write($"updater: not taking {info.Version} ({info.Source}): {why}");
         return;
       }

@@ -34,15 +34,15 @@ public static class WorkerBundle
             foreach (var part in new[] { "scripts", "assets" })
             {
                 var live = Path.Combine(dest, part);
-                var give = Path.Combine(dest, part + ".prev");
-                var took = Path.Combine(work, part);
-                if (!Directory.Exists(took)) continue;
+                var previous = Path.Combine(dest, part + ".prev");
+                var unpacked = Path.Combine(work, part);
+                if (!Directory.Exists(unpacked)) continue;
                 if (Directory.Exists(live))
                 {
-                    if (Directory.Exists(give)) Directory.Delete(give, true);
-                    Directory.Move(live, give);
+                    if (Directory.Exists(previous)) Directory.Delete(previous, true);
+                    Directory.Move(live, previous);
                 }
-                Directory.Move(took, live);
+                Directory.Move(unpacked, live);
             }
         }
         finally { try { Directory.Delete(work, true); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
