@@ -40,7 +40,7 @@ sealed class AppHost : ApplicationContext
     {
         ui = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
         var s = Settings.Load(Core.Paths);
-        notServer = s.NotServerReason is var why ? why is null ? null : (s.NotServerStatus ?? 0, why) : null;
+        notServer = s.NotServerReason is { } why ? (s.NotServerStatus ?? 0, why) : null;
         notServerSaid = notServer is null ? s.NotServerWhy : null;
         Updater = new Updater(Core) { NobodyInIt = () => !InUse, Capturing = () => (main?.LiveTracks ?? 0) > 0,
             Relaunch = args => RelaunchAndQuit(args) };
@@ -79,7 +79,7 @@ sealed class AppHost : ApplicationContext
             var p = await Core.PhaseNow();
             // A worker that's still starting doesn't replace the Connecting phase set after pairing.
             if (Busy == null && !(Phase is Phase.Connecting && p is Phase.Offline { Starting: true })) Phase = p;
-            if ((p is Phase.Connected || p is Phase.Offline || p is Phase.Connecting)) KeepNotServer(null);
+            if (p is Phase.Connected || p is Phase.Offline || p is Phase.Connecting) KeepNotServer(null);
             Draw();
             InstallIfIdle();
         }
@@ -433,11 +433,11 @@ sealed class AppHost : ApplicationContext
             UpdateKind.Downloading => (Lang.T("Downloading Torritia {0}…", up.Version!), Lang.T("It goes in when Torritia's window is closed."), (string?)null, (string?)null),
             UpdateKind.Ready => (Lang.T("Torritia {0} is ready", up.Version!),
                 Updater.Capturing() ? Lang.T("It goes in when your call ends.") : Lang.T("Restart to use it; your sessions keep running."),
-                (string?)"ok", (string?)"restart"),
-            UpdateKind.Manual => (Lang.T("Torritia {0} is out", up.Version!), Lang.T("{0}, so it can't update itself: download it.", Strings.Capital(Updater.CantUpdateHere() ?? Lang.T("this copy can't update itself"))), (string?)"busy", (string?)"download"),
-            UpdateKind.Failed => (Lang.T("Couldn't update"), up.Why ?? "", (string?)"alert", (string?)"retry"),
-            UpdateKind.Current => (Lang.T("Up to date"), beenApplied ? Lang.T("Torritia {0} is the newest.", Build.Version) : Lang.T("Torritia {0}.", Build.Version), (string?)null, (string?)"check"),
-            _ => (Lang.T("Torritia {0}", Build.Version), Lang.T("It looks for updates every 4 hours."), (string?)null, (string?)"check"),
+                "ok", "restart"),
+            UpdateKind.Manual => (Lang.T("Torritia {0} is out", up.Version!), Lang.T("{0}, so it can't update itself: download it.", Strings.Capital(Updater.CantUpdateHere() ?? Lang.T("this copy can't update itself"))), "busy", "download"),
+            UpdateKind.Failed => (Lang.T("Couldn't update"), up.Why ?? "", "alert", "retry"),
+            UpdateKind.Current => (Lang.T("Up to date"), beenApplied ? Lang.T("Torritia {0} is the newest.", Build.Version) : Lang.T("Torritia {0}.", Build.Version), (string?)null, "check"),
+            _ => (Lang.T("Torritia {0}", Build.Version), Lang.T("It looks for updates every 4 hours."), (string?)null, "check"),
         };
         var runs = Phase is Phase.Connected || Phase is Phase.Offline or Phase.Connecting;
         var acc = Core.Account;

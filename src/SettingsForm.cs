@@ -38,7 +38,7 @@ sealed class SettingsForm : Form
             if (e.KeyData is Keys.Escape or (Keys.Control | Keys.W))
             {
                 e.Handled = true;
-                BeginInvoke(new Action(Close));
+                BeginInvoke(Close);
             }
         };
     }
@@ -96,7 +96,7 @@ sealed class SettingsForm : Form
             !msg.TryGetProperty("cmd", out var c) || c.ValueKind != System.Text.Json.JsonValueKind.String) return;
         var cmd = c.GetString();
         if (cmd == "ready") { Post(state ?? host.PanelState()); return; }
-        if (cmd == "close") { BeginInvoke(new Action(Close)); return; }
+        if (cmd == "close") { BeginInvoke(Close); return; }
         host.OnSettings(cmd, msg);
     }
 
@@ -108,7 +108,7 @@ sealed class SettingsForm : Form
         {
             web.CoreWebView2?.PostWebMessageAsJson(System.Text.Json.JsonSerializer.Serialize(s));
         }
-        catch (Exception e) when (e is InvalidOperationException)
+        catch (InvalidOperationException)
         { }
     }
 
@@ -118,7 +118,7 @@ sealed class SettingsForm : Form
         Text = about ? Lang.T("About Torritia") : Lang.T("Torritia Settings");
         state = null;
         try { web.CoreWebView2?.Reload(); }
-        catch (Exception e) when (e is InvalidOperationException) { }
+        catch (InvalidOperationException) { }
     }
 
     public void Bring()
